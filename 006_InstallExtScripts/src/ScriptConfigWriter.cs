@@ -1,0 +1,9 @@
+namespace InstallExtScripts
+{
+    class ScriptConfigWriter
+    {
+        public ScriptConfigWriter(IAppInstallation app)
+        {
+        }
+    }
+}
