@@ -68,6 +68,7 @@ namespace Calvimex.LicenseModule.Client
                 Console.WriteLine(ex.Message);
                 Console.WriteLine(ex.StackTrace);
                 Console.WriteLine("=================================================");
+                Environment.ExitCode = -1;
             }
 		}
         
@@ -85,8 +86,7 @@ namespace Calvimex.LicenseModule.Client
                 (module.State == LicenseState.TrialExpired))
             {
                 // Setting Environment.ExitCode rather than returning a value lets Main stay void.
-                // If an exception reaches Main's catch, the code stays at 0, so a script sees
-                // success.
+                // An exception that reaches Main's catch sets it to -1 there.
                 Environment.ExitCode = -1;
             }
             else

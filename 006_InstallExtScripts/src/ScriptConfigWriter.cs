@@ -1,3 +1,5 @@
+using Finisher.Core.Interfaces;
+
 namespace InstallExtScripts
 {
     class ScriptConfigWriter

@@ -160,9 +160,9 @@ namespace InstallToolbar
 
             if (string.IsNullOrEmpty(InstallationPath))
             {
-                // The relative path is Calvimex8.0\AdobeFrameMaker\ followed by
+                // The relative path is Calvimex8.0\AdobeFrameMaker followed by
                 // FramemakerVersion, so it also needs the version first.
-                InstallationPath = Utils.GetInstallationPath(this.Context, Path.Combine("Calvimex8.0", "AdobeFrameMaker", FramemakerVersion));
+                InstallationPath = Utils.GetInstallationPath(this.Context, Path.Combine("Calvimex8.0", "AdobeFrameMaker" + FramemakerVersion));
             }
 
             // These two are refreshed on every call and depend on the registry version set above.
