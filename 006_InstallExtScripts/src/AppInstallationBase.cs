@@ -243,6 +243,7 @@ namespace InstallExtScripts
                 }
 
                 Console.WriteLine(e.Message);
+                throw;
             }
 
             cfg.AppendLine("/* dynamic part added by the installer starts here */");
@@ -283,6 +284,7 @@ namespace InstallExtScripts
                 }
 
                 Console.WriteLine(e.Message);
+                throw;
             }
         }
 

@@ -77,6 +77,7 @@ namespace InstallExtScripts
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                throw;
             }
         }
 

@@ -37,6 +37,7 @@ namespace InstallExtScripts
                     fminstPath += '\\';
                 }
 
+                lm.Close();
                 adobev10.Close();
                 adobetv1.Close();
                 adobesv5_0.Close();

@@ -73,6 +73,7 @@ namespace InstallExtScripts
                     fminstPath += '\\';
                 }
 
+                lm.Close();
                 adobev10.Close();
                 adobetv1.Close();
                 versionVh0.Close();

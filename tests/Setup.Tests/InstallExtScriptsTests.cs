@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -41,6 +42,24 @@ namespace Setup.Tests
                 var bat = sandbox.Read(Startup + "InstallStartups.bat");
                 Assert.Contains("xcopy \"" + sandbox.PathOf("Calvimex8.0") + @"\AdobeFrameMaker2022\scripts\startup\" + Cfg + "\" \"" + sandbox.PathOf("FM") + @"\startup\"" /Y", bat);
                 Assert.Contains("CalvimexFM2022Startup.jsxbin", bat);
+            }
+        }
+
+        [Fact]
+        public void InstallFailsAndKeepsAStartupConfigThatCannotBeRead()
+        {
+            using (var sandbox = new Sandbox())
+            {
+                sandbox.SetValue(@"SOFTWARE\Adobe\FrameMaker\17", "FMHome", sandbox.PathOf("FM"));
+                sandbox.Write(Startup + Cfg, OldCfg);
+
+                // Another program holds the file open for reading and lets others only write.
+                using (new FileStream(sandbox.PathOf(Startup + Cfg), FileMode.Open, FileAccess.Read, FileShare.Write))
+                {
+                    Assert.ThrowsAny<Exception>(() => Sandbox.Run("InstallExtScripts", "/target=" + sandbox.Root, "/fmversion=2022"));
+                }
+
+                Assert.Equal(OldCfg, sandbox.Read(Startup + Cfg));
             }
         }
 

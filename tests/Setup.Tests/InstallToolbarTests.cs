@@ -92,8 +92,7 @@ namespace Setup.Tests
                 Assert.StartsWith("<Command Existing\n   <Mode All>>\n", cmds.Replace("\r", ""));
                 Assert.Contains("<Command calvimexRun", cmds);
                 Assert.Contains("<Menu reviewMenu >", cmds);
-                var blocks = Blocks(sandbox);
-                Assert.True(blocks > 0);
+                Assert.Equal(Products.Length, Blocks(sandbox));
                 foreach (var file in FMToolbars)
                 {
                     var root = Load(sandbox, file).DocumentElement;
@@ -110,11 +109,23 @@ namespace Setup.Tests
                 Run(sandbox);
 
                 AssertLanguage(sandbox, "DE", "Starten");
-                Assert.Equal(blocks, Blocks(sandbox));
+                Assert.Equal(Products.Length, Blocks(sandbox));
                 foreach (var file in FMToolbars)
                 {
                     Assert.Equal(2, Load(sandbox, file).SelectNodes("/*/SEPARATOR").Count);
                 }
+            }
+        }
+
+        [Fact]
+        public void InstallFailsWhenFrameMakerHasNoWorkSpaces()
+        {
+            using (var sandbox = new Sandbox())
+            {
+                Prepare(sandbox);
+                sandbox.SetValue(@"SOFTWARE\Adobe\FrameMaker\17", "FMHome", sandbox.PathOf("Empty") + "/");
+
+                Assert.ThrowsAny<Exception>(() => Run(sandbox));
             }
         }
 

@@ -1,3 +1,4 @@
+extern alias FinishInstallation;
 using System.Configuration.Install;
 using Finisher.Core;
 using Xunit;
@@ -61,6 +62,8 @@ namespace Setup.Tests
             context.Parameters["target"] = @"  C:\\Prog\\  ";
             Assert.Equal(@"C:\Prog\", Utils.GetInstallationPath(context));
             Assert.Equal(@"C:\Prog\Calvimex8.0\AdobeFrameMaker2022\", Utils.GetInstallationPath(context, @"Calvimex8.0\AdobeFrameMaker2022"));
+            context.Parameters["target"] = @"\\server\share";
+            Assert.Equal(@"\\server\share\", FinishInstallation::Finisher.Core.Utils.GetInstallationPath(context));
         }
 
         [Fact]

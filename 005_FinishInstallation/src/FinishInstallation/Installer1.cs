@@ -284,13 +284,14 @@ namespace FinishInstallation
             var currentNumber = Convert.ToInt32(subKey.GetValue("LoadOrder", "-1").ToString());
             if (currentNumber == -1)
             {
+                subKey.Close();
                 return;
             }
 
             var helpKey = key.OpenSubKey(@"SOFTWARE\TELROREX\Calvimex8.0\FrameMaker\Modules\HelpAbout", true);
-            if (helpKey == null) return;
+            if (helpKey == null) { subKey.Close(); return; }
             var helpNumber = Convert.ToInt32(helpKey.GetValue("LoadOrder", "-1").ToString());
-            if (helpNumber == -1) return;
+            if (helpNumber == -1) { helpKey.Close(); subKey.Close(); return; }
             // This places HelpAbout right after 3DServi.dll. For example, 3DServi at 5 sets
             // HelpAbout to 6. It happens only when both keys have a LoadOrder.
             SetLoadOrder(helpKey, Convert.ToInt32(currentNumber)+1);

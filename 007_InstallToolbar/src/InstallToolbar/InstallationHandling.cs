@@ -374,6 +374,11 @@ namespace InstallToolbar
         /// </summary>
         private bool _commandsRemoved;
         /// <summary>
+        /// The toolbar files whose commands this object has written to cmds.cfg, so a file is
+        /// written once even when the toolbar methods run for several file pairs.
+        /// </summary>
+        private readonly HashSet<string> _commandsWritten = new HashSet<string>();
+        /// <summary>
         /// When true, toolbar XML files are copied beside each editor toolbar file and are
         /// referenced by bare file name, not by full path.
         /// </summary>
@@ -478,7 +483,7 @@ namespace InstallToolbar
             }
 
             // Write cmds to cmds.cfg
-            WriteToCommandCfg(commands);
+            if (_commandsWritten.Add(file)) WriteToCommandCfg(commands);
         }
 
         /// <summary>
@@ -918,8 +923,7 @@ namespace InstallToolbar
                         return;
                     }
 
-                    // Existing files are not overwritten, so a second copy into an existing folder
-                    // throws and is ignored, leaving older files in place.
+                    // Existing files are overwritten, so a second copy updates an existing folder.
                     DirectoryCopy(sourceTBDir, Path.Combine(fmdir, "calvimex_toolbar"), true);
                 }
                 catch
@@ -952,9 +956,9 @@ namespace InstallToolbar
 
             toFile = Path.Combine(toFile, Path.GetFileName(file));
 
-            if (!File.Exists(toFile))
+            if (!File.Exists(toFile) && fmhome)
             {
-                // If the copied file is missing, the folder cleanup below is also skipped.
+                // A missing copy on the home side leaves nothing else to clean up.
                 return;
             }
 
@@ -988,8 +992,7 @@ namespace InstallToolbar
         }
 
         /// <summary>
-        /// Recursive copy; existing files in the destination cause an IOException because copies do
-        /// not overwrite.
+        /// Recursive copy; existing files in the destination are overwritten.
         /// </summary>
         static void DirectoryCopy(string sourceDirName, string destDirName, bool copySubDirs)
         {
@@ -1012,7 +1015,7 @@ namespace InstallToolbar
             foreach (FileInfo file in files)
             {
                 string temppath = Path.Combine(destDirName, file.Name);
-                file.CopyTo(temppath, false);
+                file.CopyTo(temppath, true);
             }
 
             // If copying subdirectories, copy them and their contents to new location.

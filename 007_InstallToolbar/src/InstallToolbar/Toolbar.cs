@@ -68,9 +68,10 @@ namespace InstallToolbar
             }
             catch (System.Exception ex)
             {
-                // Exceptions are only written to the console and not rethrown, so the installer
-                // never sees a failure here and does not roll back.
+                // Exceptions are written to the console and rethrown, so the setup sees the
+                // failure and rolls back.
                 Console.WriteLine(ex.Message);
+                throw;
             }
         }
 
@@ -127,15 +128,17 @@ namespace InstallToolbar
                 }
 
                 // Toolbars are removed before the base uninstall runs; if removal throws,
-                // base.Uninstall is skipped.
+                // base.Uninstall still runs below.
                 fm?.RemoveToolbars();
-
-                // uninstall externaly
-                base.Uninstall(savedState);
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+            }
+            finally
+            {
+                // uninstall externaly
+                base.Uninstall(savedState);
             }
         }
 

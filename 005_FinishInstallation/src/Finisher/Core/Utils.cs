@@ -34,8 +34,8 @@ namespace Finisher.Core
 
             // Collapses doubled separators, e.g. a target ending in "\" joined with a suffix, or a
             // parameter passed with escaped backslashes, so "C:\\Plugins\\x" becomes
-            // "C:\Plugins\x".
-            returnValue = returnValue.Replace(@"\\", @"\");
+            // "C:\Plugins\x". A UNC prefix "\\server" keeps its two backslashes.
+            returnValue = (returnValue.StartsWith(@"\\") && !returnValue.StartsWith(@"\\\\") ? @"\" : "") + returnValue.Replace(@"\\", @"\");
 
             // Callers get a path that always ends in exactly one backslash, even when no suffix is
             // given.
@@ -77,7 +77,7 @@ namespace Finisher.Core
             {
                 // Any missing key along the chain surfaces as a NullReferenceException, which the
                 // catch turns into an empty string.
-                RegistryKey adobe = Registry.LocalMachine.OpenSubKey("SOFTWARE").OpenSubKey("Adobe");
+                RegistryKey adobe = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Adobe");
                 RegistryKey framemaker = adobe.OpenSubKey("FrameMaker");
                 RegistryKey mainKey = framemaker.OpenSubKey(version);
                 var value = mainKey.GetValue("IniFile", string.Empty).ToString();
@@ -100,7 +100,7 @@ namespace Finisher.Core
         {
             try
             {
-                RegistryKey adobe = Registry.LocalMachine.OpenSubKey("SOFTWARE").OpenSubKey("Adobe");
+                RegistryKey adobe = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Adobe");
                 RegistryKey framemaker = adobe.OpenSubKey("FrameMaker");
                 RegistryKey mainKey = framemaker.OpenSubKey(version);
                 var value = mainKey.GetValue("FMHome", string.Empty).ToString();

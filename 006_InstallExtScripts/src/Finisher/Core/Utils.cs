@@ -32,8 +32,8 @@ namespace Finisher.Core
             }
 
             // Collapses doubled separators, such as those produced when the target already ends in
-            // a backslash. A UNC prefix "\\" would also be collapsed here.
-            target = target.Replace(@"\\", @"\");
+            // a backslash. A UNC prefix "\\" keeps its two backslashes.
+            target = (target.StartsWith(@"\\") && !target.StartsWith(@"\\\\") ? @"\" : "") + target.Replace(@"\\", @"\");
 
             if (!target.EndsWith(@"\"))
             {
@@ -86,6 +86,7 @@ namespace Finisher.Core
 
                 var inifile = frameMakerVersion.GetValue("IniFile", string.Empty).ToString();
 
+                localMachine.Close();
                 adobe.Close();
                 frameMaker.Close();
                 frameMakerVersion.Close();
@@ -118,6 +119,7 @@ namespace Finisher.Core
                 // Read the path to FrameMaker's installation path.
                 var fminstPath = frameMakerVersion.GetValue("FMHome", string.Empty).ToString();
 
+                localMachine.Close();
                 adobe.Close();
                 frameMaker.Close();
                 frameMakerVersion.Close();

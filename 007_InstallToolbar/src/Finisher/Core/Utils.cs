@@ -38,8 +38,8 @@ namespace Finisher.Core
             }
 
             // Collapses doubled backslashes, so "C:\\a\\\\b" becomes "C:\a\b"; a UNC prefix
-            // "\\server" is also reduced to one backslash.
-            path = path.Replace(@"\\", @"\");
+            // "\\server" keeps its two backslashes.
+            path = (path.StartsWith(@"\\") && !path.StartsWith(@"\\\\") ? @"\" : "") + path.Replace(@"\\", @"\");
             // Callers append file names directly, so the result always ends in a backslash.
             if (!path.EndsWith(@"\"))
             {
@@ -75,7 +75,7 @@ namespace Finisher.Core
             try
             {
                 // Get FrameMaker ini File
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey("SOFTWARE").OpenSubKey("Adobe");
+                RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Adobe");
                 // Any missing key yields null and the next call throws a NullReferenceException,
                 // which the catch below turns into an empty result.
                 RegistryKey rk2 = rk.OpenSubKey("FrameMaker");
@@ -103,7 +103,7 @@ namespace Finisher.Core
             try
             {
                 // Get FM installation dir from registry
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey("SOFTWARE").OpenSubKey("Adobe");
+                RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Adobe");
                 RegistryKey rk2 = rk.OpenSubKey("FrameMaker");
                 RegistryKey rk3 = rk2.OpenSubKey(version);
                 string fmHome = rk3.GetValue("FMHome", string.Empty).ToString();
