@@ -159,9 +159,9 @@ namespace InstallExtScripts
         /// </summary>
         public void AddConfigGroups(IEnumerable<ConfigGroup> cfgGroups)
         {
-            foreach (var xcfCnfg in cfgGroups)
+            foreach (var cfgGroup in cfgGroups)
             {
-                _cfgGroups[xcfCnfg.Name] = xcfCnfg;
+                _cfgGroups[cfgGroup.Name] = cfgGroup;
             }
         }
 
@@ -177,9 +177,9 @@ namespace InstallExtScripts
 
         public virtual void WriteConfigEntries()
         {
-            foreach (var fileNamefileName in _cfgFiles)
+            foreach (var fileName in _cfgFiles)
             {
-                WriteConfigEntries(fileNamefileName);
+                WriteConfigEntries(fileName);
             }
         }
         #endregion

@@ -31,7 +31,7 @@ namespace InstallExtScripts
         /// <summary>
         /// OnCommitted method
         /// </summary>
-        /// <param name="savedState">Sandbox being commited</param>
+        /// <param name="savedState">State being committed</param>
         protected override void OnCommitted(IDictionary savedState)
         {
             try
@@ -47,7 +47,7 @@ namespace InstallExtScripts
         /// <summary>
         /// OnBeforeInstall
         /// </summary>
-        /// <param name="savedState">Sandbox before-install method</param>
+        /// <param name="savedState">State before the install</param>
         protected override void OnBeforeInstall(IDictionary savedState)
         {
             try

@@ -27,10 +27,10 @@ namespace InstallExtScripts
             try
             {
                 RegistryKey lm = Registry.LocalMachine.OpenSubKey("SOFTWARE");
-                RegistryKey adobev10 = lm.OpenSubKey("Adobe");
-                RegistryKey adobetv1 = adobev10.OpenSubKey("FrameMaker");
-                RegistryKey adobesv5_0 = adobetv1.OpenSubKey("15");
-                fminstPath = adobesv5_0.GetValue("FMHome", String.Empty).ToString();
+                RegistryKey adobe = lm.OpenSubKey("Adobe");
+                RegistryKey frameMaker = adobe.OpenSubKey("FrameMaker");
+                RegistryKey frameMakerVersion = frameMaker.OpenSubKey("15");
+                fminstPath = frameMakerVersion.GetValue("FMHome", String.Empty).ToString();
 
                 if (fminstPath[fminstPath.Length - 1] != '\\')
                 {
@@ -38,9 +38,9 @@ namespace InstallExtScripts
                 }
 
                 lm.Close();
-                adobev10.Close();
-                adobetv1.Close();
-                adobesv5_0.Close();
+                adobe.Close();
+                frameMaker.Close();
+                frameMakerVersion.Close();
             }
             catch (Exception e)
             {
@@ -67,9 +67,9 @@ namespace InstallExtScripts
             }
 
             var newConfig = new StringBuilder();
-            var lineReader = File.ReadAllLines(cfgFile);
+            var lines = File.ReadAllLines(cfgFile);
 
-            foreach (var line in lineReader)
+            foreach (var line in lines)
             {
                 if (!line.Contains("Calvimex"))
                 {
