@@ -686,8 +686,8 @@ namespace InstallToolbar
                 XmlDocument toolbars = new XmlDocument();
                 toolbars.Load(installFile);
 
-                XmlNodeList calvimexToolbars = toolbars.SelectNodes("/*/TOOLBAR");
-                foreach (XmlNode toolbar in calvimexToolbars)
+                XmlNodeList fmToolbars = toolbars.SelectNodes("/*/TOOLBAR");
+                foreach (XmlNode toolbar in fmToolbars)
                 {
                     XmlElement toolbarElem = toolbar as XmlElement;
                     // A toolbar with the same file reference already exists, so the file is left
@@ -719,7 +719,7 @@ namespace InstallToolbar
         }
 
         /// <summary>
-        /// Rewrites cmds.cfg with every line outside the Begin/End markers removed.
+        /// Rewrites cmds.cfg with the lines from the Begin marker to the End marker removed.
         /// </summary>
         protected virtual void RemoveCommandsFromCommandCfg()
         {
@@ -739,22 +739,22 @@ namespace InstallToolbar
                 bool newComm = true;
                 while (!sr.EndOfStream)
                 {
-                    string elem = sr.ReadLine();
-                    if (elem.Trim() == "**** Begin Calvimex commands ****")
+                    string line = sr.ReadLine();
+                    if (line.Trim() == "**** Begin Calvimex commands ****")
                     {
                         // The Begin line is itself dropped, since newComm is already false when
                         // the append check below runs.
                         newComm = false;
                     }
 
-                    if (elem.Trim() == "**** End Calvimex commands ****")
+                    if (line.Trim() == "**** End Calvimex commands ****")
                     {
                         // The End line is dropped as well; lines after it are kept again.
                         newComm = true;
                     }
                     else if (newComm)
                     {
-                        cmdcfg.AppendLine(elem);
+                        cmdcfg.AppendLine(line);
                     }
                 }
 
@@ -820,8 +820,8 @@ namespace InstallToolbar
                     return;
                 }
 
-                var calvimexToolbars = toolbars.SelectNodes("/*/TOOLBAR");
-                foreach (XmlNode toolbar in calvimexToolbars)
+                var fmToolbars = toolbars.SelectNodes("/*/TOOLBAR");
+                foreach (XmlNode toolbar in fmToolbars)
                 {
                     if (toolbar.NodeType != XmlNodeType.Element)
                     {

@@ -75,17 +75,17 @@ namespace Finisher.Core
             try
             {
                 // Get FrameMaker ini File
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Adobe");
+                RegistryKey adobe = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Adobe");
                 // Any missing key yields null and the next call throws a NullReferenceException,
                 // which the catch below turns into an empty result.
-                RegistryKey rk2 = rk.OpenSubKey("FrameMaker");
-                RegistryKey rk3 = rk2.OpenSubKey(version);
-                string iniFile = rk3.GetValue("IniFile", string.Empty).ToString();
+                RegistryKey frameMaker = adobe.OpenSubKey("FrameMaker");
+                RegistryKey frameMakerVersion = frameMaker.OpenSubKey(version);
+                string iniFile = frameMakerVersion.GetValue("IniFile", string.Empty).ToString();
 
                 // Close registry handling and return FrameMaker ini File
-                rk.Close();
-                rk2.Close();
-                rk3.Close();
+                adobe.Close();
+                frameMaker.Close();
+                frameMakerVersion.Close();
 
                 return iniFile;
             }
@@ -103,15 +103,15 @@ namespace Finisher.Core
             try
             {
                 // Get FM installation dir from registry
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Adobe");
-                RegistryKey rk2 = rk.OpenSubKey("FrameMaker");
-                RegistryKey rk3 = rk2.OpenSubKey(version);
-                string fmHome = rk3.GetValue("FMHome", string.Empty).ToString();
+                RegistryKey adobe = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Adobe");
+                RegistryKey frameMaker = adobe.OpenSubKey("FrameMaker");
+                RegistryKey frameMakerVersion = frameMaker.OpenSubKey(version);
+                string fmHome = frameMakerVersion.GetValue("FMHome", string.Empty).ToString();
 
                 // Close registry handling and return FrameMaker Installation Path
-                rk.Close();
-                rk2.Close();
-                rk3.Close();
+                adobe.Close();
+                frameMaker.Close();
+                frameMakerVersion.Close();
 
                 return fmHome;
             }
