@@ -294,7 +294,7 @@ namespace FinishInstallation
             if (helpNumber == -1) { helpKey.Close(); subKey.Close(); return; }
             // This places HelpAbout right after 3DServi.dll. For example, 3DServi at 5 sets
             // HelpAbout to 6. It happens only when both keys have a LoadOrder.
-            SetLoadOrder(helpKey, Convert.ToInt32(currentNumber)+1);
+            SetLoadOrder(helpKey, currentNumber + 1);
 
             helpKey.Close();
             subKey.Close();
